@@ -594,6 +594,8 @@ namespace Diatom
                 _cachedNTotal != nAll ||
                 _topoHash != newHash;
 
+            int nTotal = 2 * nFree;
+
             if (rebuild)
             {
                 _cachedM = m;
@@ -645,8 +647,6 @@ namespace Diatom
                         _etype[e] = 3;
                     }
                 }
-
-                int nTotal = 2 * nFree;
 
                 _rhs = new double[nTotal];
                 _u = new double[nTotal];
@@ -704,8 +704,6 @@ namespace Diatom
             // ---------------------------------------------------------------
             // RHS
             // ---------------------------------------------------------------
-
-            int nTotal = 2 * nFree;
 
             // Free nodes beyond Loads.Count get zero load.
             Array.Clear(_rhs, 0, nTotal);

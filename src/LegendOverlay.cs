@@ -3,6 +3,7 @@ using Rhino.Geometry;
 using System;
 using System.Drawing;
 using System.Globalization;
+using Point = System.Drawing.Point;
 
 namespace Diatom
 {
