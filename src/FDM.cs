@@ -97,16 +97,14 @@ namespace Diatom
 
             if (cut == 0) return; // no kernel nodes at all (everything constrained)
 
-            // --- topology hash (sample element strings to keep it fast) ---
+            // --- topology hash (every element string) ---
             int h = 17;
             h = h * 31 + cut;
             h = h * 31 + Nf;
             h = h * 31 + m;
-            // Only every sampleStep-th string enters the hash, so m = 40 gives step 2 and hashes
-            // members 0, 2, ..., 38; an edit confined to the other strings with unchanged counts
-            // reuses the cached topology.
-            int sampleStep = Math.Max(1, m / 16);
-            for (int i = 0; i < m; i += sampleStep)
+            // Every string enters the hash, so an edit to any member with unchanged counts rebuilds
+            // the topology.
+            for (int i = 0; i < m; i++)
                 h = h * 31 + (memberNodes[i] != null ? memberNodes[i].GetHashCode() : 0);
 
             bool topologyChanged = (_cachedM != m) || (_cachedCut != cut) || (_cachedNf != Nf) || (_topoHash != h);

@@ -559,7 +559,7 @@ namespace Diatom
 
             // ---------------------------------------------------------------
             // Topology cache: remap once; geometry refresh each step
-            // Cache validity: hash of sampled connectivity strings + sampled 3D points.
+            // Cache validity: hash of all connectivity strings + sampled 3D points.
             // ---------------------------------------------------------------
 
             int newHash = 17;
@@ -569,11 +569,9 @@ namespace Diatom
             newHash = newHash * 31 + nFree;
             newHash = newHash * 31 + m;
 
-            // Only every sConn-th member string is hashed. m = 100 gives a stride of 6, hashing
-            // members 0, 6, ..., 96; nodes are sampled the same way.
-            int sConn = Math.Max(1, m / 16);
-
-            for (int i = 0; i < m; i += sConn)
+            // Every member string is hashed. Only every sN-th node is, as node positions are
+            // refreshed on every solve anyway.
+            for (int i = 0; i < m; i++)
             {
                 newHash = newHash * 31 + (MemberIndex[i]?.GetHashCode() ?? 0);
             }

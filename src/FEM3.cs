@@ -442,10 +442,9 @@ namespace Diatom
                 h = h * 31 + cut;
                 h = h * 31 + m;
 
-                // Only every stepM-th member string and every stepN-th node feed the hash. With
-                // m=100, stepM=6, so members 0, 6, ..., 96 are hashed.
-                int stepM = Math.Max(1, m / 16);
-                for (int i = 0; i < m; i += stepM)
+                // Every member string and every stepN-th node feed the hash; node positions are
+                // refreshed on every solve anyway.
+                for (int i = 0; i < m; i++)
                     h = h * 31 + (memberIndicesList[i]?.GetHashCode() ?? 0);
 
                 int stepN = Math.Max(1, nTotal / 16);
