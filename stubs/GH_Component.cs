@@ -91,24 +91,24 @@ namespace Grasshopper.Kernel
 
             public IGH_Param this[int index] => _params[index];
 
-            private int Add(string name, string nickname, string description, GH_ParamAccess access, object defaultValue)
+            private int Add(string name, object defaultValue)
             {
-                _params.Add(new GH_Param(name, nickname, description, access, defaultValue));
+                _params.Add(new GH_Param(name, defaultValue));
                 return _params.Count - 1;
             }
 
-            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, null);
-            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access, Point3d defaultValue) => Add(name, nickname, description, access, defaultValue);
-            public int AddLineParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, null);
-            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, null);
-            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double defaultValue) => Add(name, nickname, description, access, defaultValue);
-            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, null);
-            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, string defaultValue) => Add(name, nickname, description, access, defaultValue);
-            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, null);
-            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int defaultValue) => Add(name, nickname, description, access, defaultValue);
-            public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, null);
-            public int AddVectorParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, null);
-            public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access, Plane defaultValue) => Add(name, nickname, description, access, defaultValue);
+            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, null);
+            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access, Point3d defaultValue) => Add(name, defaultValue);
+            public int AddLineParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, null);
+            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, null);
+            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double defaultValue) => Add(name, defaultValue);
+            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, null);
+            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, string defaultValue) => Add(name, defaultValue);
+            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, null);
+            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int defaultValue) => Add(name, defaultValue);
+            public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, null);
+            public int AddVectorParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, null);
+            public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access, Plane defaultValue) => Add(name, defaultValue);
         }
 
         public class GH_OutputParamManager
@@ -117,17 +117,17 @@ namespace Grasshopper.Kernel
 
             internal GH_OutputParamManager(List<IGH_Param> list) { _params = list; }
 
-            private int Add(string name, string nickname, string description, GH_ParamAccess access)
+            private int Add(string name)
             {
-                _params.Add(new GH_Param(name, nickname, description, access, null));
+                _params.Add(new GH_Param(name, null));
                 return _params.Count - 1;
             }
 
-            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access);
-            public int AddLineParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access);
-            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access);
-            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access);
-            public int AddVectorParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access);
+            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name);
+            public int AddLineParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name);
+            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name);
+            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name);
+            public int AddVectorParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name);
         }
     }
 

@@ -9,8 +9,6 @@ namespace Grasshopper.Kernel
     public interface IGH_Param
     {
         string Name { get; }
-        string NickName { get; }
-        GH_ParamAccess Access { get; }
         bool Optional { get; set; }
         /// <summary>The items on this parameter: put there by the host on an input, by the solve on an output.</summary>
         List<object> VolatileData { get; }
@@ -19,19 +17,13 @@ namespace Grasshopper.Kernel
 
     internal class GH_Param : IGH_Param
     {
-        public GH_Param(string name, string nickname, string description, GH_ParamAccess access, object defaultValue)
+        public GH_Param(string name, object defaultValue)
         {
             Name = name;
-            NickName = nickname;
-            Description = description;
-            Access = access;
             Default = defaultValue;
         }
 
         public string Name { get; }
-        public string NickName { get; }
-        public string Description { get; }
-        public GH_ParamAccess Access { get; }
         public object Default { get; }
         public bool Optional { get; set; }
         public List<object> VolatileData { get; } = new List<object>();
