@@ -11,7 +11,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 
 namespace Example
 {
@@ -21,8 +20,7 @@ namespace Example
 
         private static int Main(string[] args)
         {
-            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
-            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             string gha = args.Length > 0 ? args[0] : "src/bin/Debug/net48/Diatom.gha";
             // As Grasshopper does, the plug-in's own dependencies are looked up beside its file.
             AppDomain.CurrentDomain.AssemblyResolve += (sender, e) =>

@@ -61,7 +61,7 @@ namespace Diatom.Tests
             // Off the plane, the node and the load are projected onto it, with a warning each.
             nodes[0] += 0.5 * plane.ZAxis;
             fem = Fem2(plane, nodes, 1000.0, -10 * plane.YAxis + 3 * plane.ZAxis);
-            Assert.StartsWith("Structure is out of plane by 0.5 units", fem.Warnings()[0]);
+            Assert.StartsWith($"Structure is out of plane by {0.5} units", fem.Warnings()[0]);
             Assert.StartsWith("Loads have an out-of-plane component up to 3 units", fem.Warnings()[1]);
             AssertTwoBar(fem, -5 * V, S, S);
         }
