@@ -274,12 +274,15 @@ namespace Diatom
 
         /// <summary>
         /// The split accepts several separators, so "3 7", "3,7" and "3-7" all give (3, 7). Because
-        /// '-' is a separator, a sign is split off and "-1 2" has three parts, so it is rejected.
+        /// '-' is a separator, a minus that does not follow a digit is taken as a sign and "-1 2" is
+        /// rejected.
         /// </summary>
         private static bool TryParseMember(string s, out int i, out int j)
         {
             i = j = -1;
             if (string.IsNullOrWhiteSpace(s)) return false;
+            for (int k = 0; k + 1 < s.Length; k++)
+                if (s[k] == '-' && char.IsDigit(s[k + 1]) && (k == 0 || !char.IsDigit(s[k - 1]))) return false;
             char[] seps = new[] { ' ', '\t', ',', ';', ':', '-', '/', '\\', '|' };
             var parts = s.Split(seps, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length != 2) return false;

@@ -271,6 +271,9 @@ namespace Diatom
         {
             i = j = -1;
             if (string.IsNullOrWhiteSpace(s)) return false;
+            // A minus that does not follow a digit is a sign, so a negative index is rejected.
+            for (int k = 0; k + 1 < s.Length; k++)
+                if (s[k] == '-' && char.IsDigit(s[k + 1]) && (k == 0 || !char.IsDigit(s[k - 1]))) return false;
             char[] seps = new[] { ' ', '\t', ',', ';', ':', '-', '/', '\\', '|' };
             var parts = s.Split(seps, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length != 2) return false;

@@ -112,8 +112,6 @@ namespace Diatom
             // --- (re)build topology mapping + buffers if needed ---
             if (topologyChanged)
             {
-                _cachedM = m; _cachedCut = cut; _cachedNf = Nf; _topoHash = h;
-
                 _a = new int[m];
                 _b = new int[m];
                 _etype = new byte[m];
@@ -136,6 +134,10 @@ namespace Diatom
                     if (a + 1 > maxIdx) maxIdx = a + 1;
                     if (b + 1 > maxIdx) maxIdx = b + 1;
                 }
+
+                // Cached only once every string has parsed, so a parse error is raised again on the
+                // next solve instead of leaving half-filled arrays behind a valid-looking cache.
+                _cachedM = m; _cachedCut = cut; _cachedNf = Nf; _topoHash = h;
 
                 // Expect total nodes = cut + Nf
                 if (maxIdx != nAll)

@@ -596,11 +596,6 @@ namespace Diatom
 
             if (rebuild)
             {
-                _cachedM = m;
-                _cachedCut = nFree;
-                _cachedNTotal = nAll;
-                _topoHash = newHash;
-
                 // Fresh arrays also zero _u, so a rebuild drops the warm start.
                 _a = new int[m];
                 _b = new int[m];
@@ -645,6 +640,13 @@ namespace Diatom
                         _etype[e] = 3;
                     }
                 }
+
+                // Cached only once every string has parsed, so a parse error is raised again on
+                // the next solve.
+                _cachedM = m;
+                _cachedCut = nFree;
+                _cachedNTotal = nAll;
+                _topoHash = newHash;
 
                 _rhs = new double[nTotal];
                 _u = new double[nTotal];

@@ -461,11 +461,6 @@ namespace Diatom
             // becomes the next starting guess.
             if (_cachedM != m || _cachedCut != cut || _cachedNTotal != nTotal || _topoHash != h)
             {
-                _cachedM = m;
-                _cachedCut = cut;
-                _cachedNTotal = nTotal;
-                _topoHash = h;
-
                 _a = new int[m];
                 _b = new int[m];
                 _etype = new byte[m];
@@ -494,6 +489,13 @@ namespace Diatom
                     else if (!aFree && bFree) _etype[i] = 2; // support-free
                     else _etype[i] = 3;                      // support-support (skip)
                 }
+
+                // Cached only once every string has parsed, so a parse error is raised again on
+                // the next solve.
+                _cachedM = m;
+                _cachedCut = cut;
+                _cachedNTotal = nTotal;
+                _topoHash = h;
 
                 int total = 3 * cut;
                 _rhs = new double[total];

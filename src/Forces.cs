@@ -276,8 +276,11 @@ namespace Diatom
             if (string.IsNullOrWhiteSpace(s))
                 return false;
 
-            // '-' counts as a separator, so "3-5" parses as (3,5) and a leading minus sign is
-            // dropped rather than giving a negative index.
+            // A minus that does not follow a digit is a sign, so a negative index is rejected.
+            for (int k = 0; k + 1 < s.Length; k++)
+                if (s[k] == '-' && char.IsDigit(s[k + 1]) && (k == 0 || !char.IsDigit(s[k - 1]))) return false;
+
+            // '-' between two indices counts as a separator, so "3-5" parses as (3,5).
             var seps = new[] { ' ', '\t', ',', ';', ':', '-', '/', '\\', '|' };
             var parts = s.Split(seps, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length != 2)

@@ -301,8 +301,12 @@ namespace Diatom
             i = j = -1;
             if (string.IsNullOrWhiteSpace(s)) return false;
 
+            // A minus that does not follow a digit is a sign, so a negative index is rejected.
+            for (int k = 0; k + 1 < s.Length; k++)
+                if (s[k] == '-' && char.IsDigit(s[k + 1]) && (k == 0 || !char.IsDigit(s[k - 1]))) return false;
+
             // Any of these characters separates the two indices, so "3-7" and "3,7" parse like "3
-            // 7"; a leading minus also splits, so negatives never parse.
+            // 7".
             char[] sep = new char[] { ' ', '\t', ',', ';', ':', '-', '/', '\\', '|' };
             var parts = s.Split(sep, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length != 2) return false;
