@@ -19,7 +19,7 @@ namespace Diatom
         // --- cached topology ---
         private int _topoHash;
         private int _nTotal;          // total nodes (cut + Nf)
-        private int[] _a, _b;         // node indices into combined array (0..cutSamples + Nf)
+        private int[] _a, _b;         // node indices into combined array (0..cut + Nf)
         private byte[] _etype;        // 0 free-free, 1 free-omit, 2 omit-free, 3 omit-omit
         private int[] _iFree, _jFree; // kernel indices for free ends (or -1)
         private int[] _iFix, _jFix;   // omitted node index in Nf-space (0..Nf-1) or -1
@@ -66,14 +66,14 @@ namespace Diatom
         {
             var q = new List<double>();
             var memberNodes = new List<string>();
-            var cutSamples = new List<Point3d>();
-            var newSamples = new List<Point3d>();
+            var freeNodes = new List<Point3d>();
+            var supports = new List<Point3d>();
             var loads = new List<Vector3d>();
 
             if (!DA.GetDataList(0, q)) return;
             if (!DA.GetDataList(1, memberNodes)) return;
-            if (!DA.GetDataList(2, cutSamples)) return;
-            if (!DA.GetDataList(3, newSamples)) return;
+            if (!DA.GetDataList(2, freeNodes)) return;
+            if (!DA.GetDataList(3, supports)) return;
             if (!DA.GetDataList(4, loads)) return;
 
             int m = memberNodes.Count;
@@ -91,8 +91,8 @@ namespace Diatom
             // outputs.
             if (q.Count != m) return;
 
-            int cut = cutSamples.Count;
-            int Nf = newSamples.Count;
+            int cut = freeNodes.Count;
+            int Nf = supports.Count;
             int nAll = cut + Nf;
 
             if (cut == 0) return; // no kernel nodes at all (everything constrained)
@@ -156,16 +156,16 @@ namespace Diatom
                 {
                     int a = _a[e], b = _b[e];
                     // Indices below cut are solved nodes; the rest are fixed supports.
-                    bool aocut = a < cut;
-                    bool bocut = b < cut;
+                    bool aFree = a < cut;
+                    bool bFree = b < cut;
 
-                    if (aocut && bocut)
+                    if (aFree && bFree)
                     {
                         _etype[e] = 0; // free-free
                         _iFree[e] = a; _jFree[e] = b;
                         _iFix[e] = _jFix[e] = -1;
                     }
-                    else if (aocut && !bocut)
+                    else if (aFree && !bFree)
                     {
                         _etype[e] = 1; // free - omit
                         _iFree[e] = a;
@@ -175,7 +175,7 @@ namespace Diatom
                         _jFix[e] = b - cut;
                         _iFix[e] = -1;
                     }
-                    else if (!aocut && bocut)
+                    else if (!aFree && bFree)
                     {
                         _etype[e] = 2; // omit - free
                         _jFree[e] = b;
@@ -204,13 +204,13 @@ namespace Diatom
             else
             {
                 // buffers correspond to cached sizes; ensure Nf didn't accidentally change without hash
-                if (newSamples.Count != Nf) return;
+                if (supports.Count != Nf) return;
             }
 
             // --- fixed points (refresh every solve so inputs always update) ---
             for (int i = 0; i < Nf; i++)
             {
-                var P = newSamples[i];
+                var P = supports[i];
                 _xf[i] = P.X; _yf[i] = P.Y; _zf[i] = P.Z;
             }
 
@@ -363,7 +363,7 @@ namespace Diatom
 
         SKIP_SOLVE:
 
-            // --- build total nodes: first kernel nodes then all newSamples ---
+            // --- build total nodes: first kernel nodes then all supports ---
             var newNodes = new List<Point3d>(_nTotal);
             // Solved nodes come first, then supports, so member index cut + k resolves to support
             // k.
