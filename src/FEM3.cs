@@ -67,16 +67,16 @@ namespace Diatom
             if (v.Count == 1)
             {
                 double s = v[0];
-                var outv = new double[m];
-                for (int i = 0; i < m; i++) outv[i] = s;
-                return outv;
+                var result = new double[m];
+                for (int i = 0; i < m; i++) result[i] = s;
+                return result;
             }
 
             if (v.Count != m) return null;
 
-            var outvv = new double[m];
-            for (int i = 0; i < m; i++) outvv[i] = v[i];
-            return outvv;
+            var copy = new double[m];
+            for (int i = 0; i < m; i++) copy[i] = v[i];
+            return copy;
         }
 
         /// <summary>
@@ -157,7 +157,7 @@ namespace Diatom
                 byte t = _etype[e];
                 if (t == 3) continue;
 
-                double Le = E[e] * A[e] * _invL[e];
+                double c = E[e] * A[e] * _invL[e];
 
                 double ex = _nx[e], ey = _ny[e], ez = _nz[e];
 
@@ -189,9 +189,9 @@ namespace Diatom
 
                 double proj = ex * dux + ey * duy + ez * duz;
 
-                double fx = Le * ex * proj;
-                double fy = Le * ey * proj;
-                double fz = Le * ez * proj;
+                double fx = c * ex * proj;
+                double fy = c * ey * proj;
+                double fz = c * ez * proj;
 
                 if (hasA)
                 {
@@ -567,8 +567,8 @@ namespace Diatom
             // member adds EA/L * e e' to its own block, and the same term applies at both ends.
             for (int e = 0; e < m; e++)
             {
-                double Le = E[e] * A[e] * _invL[e];
-                if (double.IsNaN(Le) || double.IsInfinity(Le))
+                double c = E[e] * A[e] * _invL[e];
+                if (double.IsNaN(c) || double.IsInfinity(c))
                 {
                     // ein einzelner ungültiger Member => ungültiges Ensemble
                     return;
@@ -576,12 +576,12 @@ namespace Diatom
 
                 double ex = _nx[e], ey = _ny[e], ez = _nz[e];
 
-                double dxx = Le * ex * ex;
-                double dyy = Le * ey * ey;
-                double dzz = Le * ez * ez;
+                double dxx = c * ex * ex;
+                double dyy = c * ey * ey;
+                double dzz = c * ez * ez;
 
-                double off_xx = dxx, off_xy = Le * ex * ey, off_xz = Le * ex * ez;
-                double off_yx = off_xy, off_yy = dyy, off_yz = Le * ey * ez;
+                double off_xx = dxx, off_xy = c * ex * ey, off_xz = c * ex * ez;
+                double off_yx = off_xy, off_yy = dyy, off_yz = c * ey * ez;
                 double off_zx = off_xz, off_zy = off_yz, off_zz = dzz;
 
                 byte t = _etype[e];
@@ -681,7 +681,7 @@ namespace Diatom
 
             for (int e = 0; e < m; e++)
             {
-                double Le = E[e] * A[e] * _invL[e];
+                double c = E[e] * A[e] * _invL[e];
                 double ex = _nx[e], ey = _ny[e], ez = _nz[e];
 
                 byte etype = _etype[e];
@@ -707,7 +707,7 @@ namespace Diatom
                 // Elongation is measured along e from a to b. Positive s means tension. For
                 // EA/L=1000 and a stretch of 0.002, s=2.
                 double dux = vx - ux, duy = vy - uy, duz = vz - uz;
-                double s = Le * (ex * dux + ey * duy + ez * duz);
+                double s = c * (ex * dux + ey * duy + ez * duz);
 
                 sL.Add(s);
                 // Force density q = s/L. With s=2 and L=4, q=0.5.

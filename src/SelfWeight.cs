@@ -226,17 +226,17 @@ namespace Diatom
             if (v.Count == 1)
             {
                 double val = v[0];
-                double[] arr = new double[m];
-                for (int i = 0; i < m; i++) arr[i] = val;
-                return arr;
+                double[] result = new double[m];
+                for (int i = 0; i < m; i++) result[i] = val;
+                return result;
             }
 
             if (v.Count != m)
                 return null;
 
-            double[] arr2 = new double[m];
-            for (int i = 0; i < m; i++) arr2[i] = v[i];
-            return arr2;
+            double[] copy = new double[m];
+            for (int i = 0; i < m; i++) copy[i] = v[i];
+            return copy;
         }
         protected override System.Drawing.Bitmap Icon => Diatom.Properties.Resources.sw;
 
