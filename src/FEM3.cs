@@ -434,7 +434,7 @@ namespace Diatom
             double[] A = ExpandToMembers(A0list, m);
             if (E == null || A == null) return;
 
-            // ---- IMPORTANT: topo includes nTotal/cut ----
+            // ---- topology hash over nTotal, cut, m and the members ----
             int h = 17;
             unchecked
             {

@@ -210,7 +210,7 @@ namespace Diatom
                 double t = 1.0 - (double)i / (numSteps - 1);
                 Color c = PaletteUtils.ColorFromPalette(_palette, t);
 
-                int y0 = barY + (int)Math.Floor((i) * (double)effH / numSteps);
+                int y0 = barY + (int)Math.Floor(i * (double)effH / numSteps);
                 int y1 = barY + (int)Math.Ceiling((i + 1) * (double)effH / numSteps);
                 // Floor/ceil bounds overlap slightly so no gaps appear between strips; each is at
                 // least 1 px.

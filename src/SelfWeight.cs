@@ -181,7 +181,7 @@ namespace Diatom
 
                 // Example: rho = 7850, A = 0.01, L = 2 gives mass 157; with |g| = 9.81 the weight
                 // is about 1540.2, and each end node gets 78.5*g.
-                double mass = rho[i] * A[i] * Li; // IMPORTANT: use expanded per-member
+                double mass = rho[i] * A[i] * Li;
                 if (double.IsNaN(mass) || double.IsInfinity(mass))
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Error,
